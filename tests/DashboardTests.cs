@@ -5,16 +5,8 @@ using System.Windows.Forms;
 using Xunit;
 using Zenvitia;
 
-public class DashboardTests : IDisposable
+public class DashboardTests : TempFolder
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "zenvitia-test-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-        if (Directory.Exists(folder))
-            Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void SettingsAddMonitorsAndRepairFiles()
     {

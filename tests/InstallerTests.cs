@@ -4,16 +4,8 @@ using System.IO;
 using GalteTra;
 using Xunit;
 
-public class InstallerTests : IDisposable
+public class InstallerTests : TempFolder
 {
-    readonly string root = Path.Combine(Path.GetTempPath(), "GalteTra-Test-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-        if (Directory.Exists(root))
-            Directory.Delete(root, true);
-    }
-
     [Fact]
     public void RequirementsReportTheFirstFailingCheck()
     {
@@ -29,46 +21,46 @@ public class InstallerTests : IDisposable
     [Fact]
     public void InstallWritesTheEmbeddedPrograms()
     {
-        InstallCore.Install(root, false, true);
-        Assert.Equal("MZ", File.ReadAllText(Path.Combine(root, "ZENVITIA.Desktop.exe")).Substring(0, 2));
-        Assert.Equal("MZ", File.ReadAllText(Path.Combine(root, "Uninstall.exe")).Substring(0, 2));
-        Assert.Contains("ZENVITIA Desktop", File.ReadAllText(Path.Combine(root, "Liesmich.txt")));
+        InstallCore.Install(folder, false, true);
+        Assert.Equal("MZ", File.ReadAllText(Path.Combine(folder, "ZENVITIA.Desktop.exe")).Substring(0, 2));
+        Assert.Equal("MZ", File.ReadAllText(Path.Combine(folder, "Uninstall.exe")).Substring(0, 2));
+        Assert.Contains("ZENVITIA Desktop", File.ReadAllText(Path.Combine(folder, "Liesmich.txt")));
     }
 
     [Fact]
     public void FailedInstallPutsTheFolderBack()
     {
         Action<string> fail = stage => { if (stage == "file:Uninstall.exe") throw new InvalidOperationException("Abbruch"); };
-        Assert.Throws<IOException>(() => InstallCore.Install(root, false, true, fail));
-        Assert.False(Directory.Exists(root));
+        Assert.Throws<IOException>(() => InstallCore.Install(folder, false, true, fail));
+        Assert.False(Directory.Exists(folder));
 
-        Directory.CreateDirectory(root);
-        File.WriteAllText(Path.Combine(root, "ZENVITIA.Desktop.exe"), "alt");
-        Assert.Throws<IOException>(() => InstallCore.Install(root, false, true, fail));
-        Assert.Equal("alt", File.ReadAllText(Path.Combine(root, "ZENVITIA.Desktop.exe")));
-        Assert.False(File.Exists(Path.Combine(root, "Uninstall.exe")));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "ZENVITIA.Desktop.exe"), "alt");
+        Assert.Throws<IOException>(() => InstallCore.Install(folder, false, true, fail));
+        Assert.Equal("alt", File.ReadAllText(Path.Combine(folder, "ZENVITIA.Desktop.exe")));
+        Assert.False(File.Exists(Path.Combine(folder, "Uninstall.exe")));
     }
 
     [Fact]
     public void OnlyTheOwnFolderIsAccepted()
     {
         Assert.Throws<InvalidOperationException>(() => InstallCore.CheckTarget(Path.Combine(Path.GetTempPath(), "Anderer-Ordner"), true));
-        Assert.Throws<InvalidOperationException>(() => InstallCore.CheckTarget(root, false));
-        InstallCore.CheckTarget(root, true);
+        Assert.Throws<InvalidOperationException>(() => InstallCore.CheckTarget(folder, false));
+        InstallCore.CheckTarget(folder, true);
         InstallCore.CheckTarget(InstallCore.Root, false);
     }
 
     [Fact]
     public void UninstallKeepsForeignFiles()
     {
-        InstallCore.Install(root, false, true);
-        File.WriteAllText(Path.Combine(root, "Notiz.txt"), "bleibt");
-        uninstall::GalteTra.InstallCore.Remove(root, false, true);
-        Assert.Equal(new[] { Path.Combine(root, "Notiz.txt") }, Directory.GetFileSystemEntries(root));
+        InstallCore.Install(folder, false, true);
+        File.WriteAllText(Path.Combine(folder, "Notiz.txt"), "bleibt");
+        uninstall::GalteTra.InstallCore.Remove(folder, false, true);
+        Assert.Equal(new[] { Path.Combine(folder, "Notiz.txt") }, Directory.GetFileSystemEntries(folder));
 
-        File.Delete(Path.Combine(root, "Notiz.txt"));
-        InstallCore.Install(root, false, true);
-        uninstall::GalteTra.InstallCore.Remove(root, false, true);
-        Assert.False(Directory.Exists(root));
+        File.Delete(Path.Combine(folder, "Notiz.txt"));
+        InstallCore.Install(folder, false, true);
+        uninstall::GalteTra.InstallCore.Remove(folder, false, true);
+        Assert.False(Directory.Exists(folder));
     }
 }
