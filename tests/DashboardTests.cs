@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -62,6 +63,25 @@ public class DashboardTests : TempFolder
             var kept = Assert.Single(panel.Draft().Widgets);
             Assert.Equal("ram", kept.Kind);
             Assert.Equal(0.5, kept.X);
+        }
+        engine.Metrics.Dispose();
+    }
+
+    [Fact]
+    public void AnImageThatCannotLoadKeepsThePreviewDrawable()
+    {
+        var engine = new Engine(folder);
+        Directory.CreateDirectory(folder);
+        var wallpaper = Path.Combine(folder, "wallpaper.png");
+        using (var bitmap = new Bitmap(64, 36))
+            bitmap.Save(wallpaper);
+        using (var panel = new DashboardPanel(engine) { Size = new Size(1000, 600) })
+        {
+            panel.SetImage(wallpaper);
+            Assert.ThrowsAny<Exception>(() => panel.SetImage(Path.Combine(folder, "missing.png")));
+            var preview = panel.Controls[0].Controls.OfType<DashboardPreview>().Single();
+            using (var shot = new Bitmap(preview.Width, preview.Height))
+                preview.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
         }
         engine.Metrics.Dispose();
     }

@@ -227,12 +227,15 @@ namespace Zenvitia
 
         public void SetImage(string path)
         {
+            Image next;
+            // Copying into a new Bitmap lets the loaded image be disposed, which releases the file
+            // lock that Image.FromFile holds. The old image goes only once the new one has loaded,
+            // so a file that fails to load leaves the preview as it was.
+            using (var loaded = Image.FromFile(path))
+                next = new Bitmap(loaded);
             if (image != null)
                 image.Dispose();
-            // Copying into a new Bitmap lets the loaded image be disposed, which releases the file
-            // lock that Image.FromFile holds.
-            using (var loaded = Image.FromFile(path))
-                image = new Bitmap(loaded);
+            image = next;
             preview.Image = image;
             preview.Invalidate();
         }
