@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
@@ -20,14 +22,14 @@ namespace GalteTra {
   static readonly string[] Values={"DisplayName","DisplayVersion","Publisher","InstallLocation","UninstallString","DisplayIcon","NoModify","NoRepair","EstimatedSize"};
   sealed class ValueBackup { public object Value; public RegistryValueKind Kind; }
   static string Link{get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs","ZENVITIA Desktop.lnk");}}
-  static System.Collections.Generic.Dictionary<string,ValueBackup> RegistryBackup(){
-   var previous=new System.Collections.Generic.Dictionary<string,ValueBackup>();
+  static Dictionary<string,ValueBackup> RegistryBackup(){
+   var previous=new Dictionary<string,ValueBackup>();
    // Values are read unexpanded and with their kind, so a restore writes back exactly what was
    // stored.
    using(var key=Registry.CurrentUser.OpenSubKey(UninstallKey))if(key!=null)foreach(var name in Values){var value=key.GetValue(name,null,RegistryValueOptions.DoNotExpandEnvironmentNames);if(value!=null)previous[name]=new ValueBackup{Value=value,Kind=key.GetValueKind(name)};}
    return previous;
   }
-  static void RegistryRestore(System.Collections.Generic.Dictionary<string,ValueBackup> previous){
+  static void RegistryRestore(Dictionary<string,ValueBackup> previous){
    // Values absent from the backup are deleted. Values not listed in Values are never touched. If
    // the key ends up empty, it is removed, so a first install that fails leaves no key.
    using(var key=Registry.CurrentUser.CreateSubKey(UninstallKey))foreach(var name in Values){if(previous.ContainsKey(name))key.SetValue(name,previous[name].Value,previous[name].Kind);else key.DeleteValue(name,false);}
@@ -57,7 +59,7 @@ namespace GalteTra {
     // The quit or restore signal is sent once; later passes only poll the mutex. A missing event
     // is not an error, because the app may not have created it yet or may already be closing.
     if(!requested)try{using(var quit=EventWaitHandle.OpenExisting(@"Local\ZENVITIA.Desktop."+sid+(restore?".restore":".quit")))quit.Set();requested=true;}catch(WaitHandleCannotBeOpenedException){}
-    System.Threading.Thread.Sleep(100);
+    Thread.Sleep(100);
    }
    throw new IOException("ZENVITIA Desktop beendet sich noch nicht. Bitte das Programm schließen und erneut versuchen.");
   }
@@ -69,12 +71,12 @@ namespace GalteTra {
   public static void Install(string root,bool register,bool test,Action<string> checkpoint=null){
    // All payloads are read before anything is written, so a missing or empty resource fails with
    // no change on disk. Their order must match Files.
-   CheckTarget(root,test);byte[][] content={Payload("App.exe"),Payload("Uninstall.exe"),Payload("Readme.txt")};var previous=new System.Collections.Generic.Dictionary<string,byte[]>();
+   CheckTarget(root,test);byte[][] content={Payload("App.exe"),Payload("Uninstall.exe"),Payload("Readme.txt")};var previous=new Dictionary<string,byte[]>();
    // Reparse-point files are rejected before any change. A null backup marks a file that did not
    // exist, so rollback deletes it instead of rewriting it.
    foreach(string item in Files){string old=Path.Combine(root,item);if(File.Exists(old)&&(File.GetAttributes(old)&FileAttributes.ReparsePoint)!=0)throw new IOException("Programmdateien dürfen keine Dateilinks sein.");previous[item]=File.Exists(old)?File.ReadAllBytes(old):null;}
    var registryBefore=register?RegistryBackup():null;
-   byte[] linkBefore=register&&File.Exists(Link)?File.ReadAllBytes(Link):null;bool rootExisted=Directory.Exists(root),registryWritten=false,linkWritten=false;var touched=new System.Collections.Generic.List<string>();
+   byte[] linkBefore=register&&File.Exists(Link)?File.ReadAllBytes(Link):null;bool rootExisted=Directory.Exists(root),registryWritten=false,linkWritten=false;var touched=new List<string>();
    try{
     Directory.CreateDirectory(root);
     if(checkpoint!=null)checkpoint("staged");
@@ -90,7 +92,7 @@ namespace GalteTra {
      linkWritten=true;Shortcut(Link,Path.Combine(root,"ZENVITIA.Desktop.exe"),"--settings");}
     if(checkpoint!=null)checkpoint("registered");
    }catch(Exception error){
-    var cleanupErrors=new System.Collections.Generic.List<Exception>();
+    var cleanupErrors=new List<Exception>();
     // Files are undone in reverse order of writing.
     for(int index=touched.Count-1;index>=0;index--){string item=touched[index];try{string path=Path.Combine(root,item);if(previous[item]==null){if(File.Exists(path))File.Delete(path);}else WriteAtomic(path,previous[item]);}catch(Exception cleanupError){cleanupErrors.Add(cleanupError);}}
     if(register){if(registryWritten)try{RegistryRestore(registryBefore);}catch(Exception cleanupError){cleanupErrors.Add(cleanupError);}}
@@ -106,7 +108,7 @@ namespace GalteTra {
   /// <summary>
   /// Both COM objects are released even if a property set or Save fails.
   /// </summary>
-  static void Shortcut(string file,string target,string args){Type type=Type.GetTypeFromProgID("WScript.Shell");object shell=Activator.CreateInstance(type);object link=null;try{link=type.InvokeMember("CreateShortcut",System.Reflection.BindingFlags.InvokeMethod,null,shell,new object[]{file});Type t=link.GetType();t.InvokeMember("TargetPath",System.Reflection.BindingFlags.SetProperty,null,link,new object[]{target});t.InvokeMember("Arguments",System.Reflection.BindingFlags.SetProperty,null,link,new object[]{args});t.InvokeMember("WorkingDirectory",System.Reflection.BindingFlags.SetProperty,null,link,new object[]{Path.GetDirectoryName(target)});t.InvokeMember("Save",System.Reflection.BindingFlags.InvokeMethod,null,link,null);}finally{if(link!=null)System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);}}
+  static void Shortcut(string file,string target,string args){Type type=Type.GetTypeFromProgID("WScript.Shell");object shell=Activator.CreateInstance(type);object link=null;try{link=type.InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{file});Type t=link.GetType();t.InvokeMember("TargetPath",BindingFlags.SetProperty,null,link,new object[]{target});t.InvokeMember("Arguments",BindingFlags.SetProperty,null,link,new object[]{args});t.InvokeMember("WorkingDirectory",BindingFlags.SetProperty,null,link,new object[]{Path.GetDirectoryName(target)});t.InvokeMember("Save",BindingFlags.InvokeMethod,null,link,null);}finally{if(link!=null)Marshal.FinalReleaseComObject(link);Marshal.FinalReleaseComObject(shell);}}
   /// <summary>
   /// Only the three program files are deleted. The Data folder with profiles and the log is never
   /// touched, and the root goes only when empty.
@@ -150,7 +152,7 @@ namespace GalteTra {
    }catch(Exception error){Environment.ExitCode=1;Log(error.ToString());if(Array.IndexOf(args,"--silent")<0)MessageBox.Show(error.Message,"ZENVITIA Desktop · Fehler",MessageBoxButtons.OK,MessageBoxIcon.Hand);}
   }
  }
- public static class Requirements{[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]struct SystemInfo{public uint Architecture,PageSize;public nint Minimum,Maximum;public nuint Mask;public uint Count,Type,Granularity;public ushort Level,Revision;}[System.Runtime.InteropServices.DllImport("kernel32.dll")]static extern void GetNativeSystemInfo(out SystemInfo info);
+ public static class Requirements{[StructLayout(LayoutKind.Sequential)]struct SystemInfo{public uint Architecture,PageSize;public nint Minimum,Maximum;public nuint Mask;public uint Count,Type,Granularity;public ushort Level,Revision;}[DllImport("kernel32.dll")]static extern void GetNativeSystemInfo(out SystemInfo info);
  /// <summary>
  /// Only the first problem is returned, checking OS, then architecture, then .NET; null means all
  /// pass. ProductType must be WinNT, so server editions are rejected.
