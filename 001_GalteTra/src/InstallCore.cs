@@ -170,8 +170,7 @@ namespace GalteTra {
   if(register){
    Registry.CurrentUser.DeleteSubKeyTree(UninstallKey,false);
    using(var run=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true))if(run!=null)run.DeleteValue("ZENVITIA Desktop",false);
-   var link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs","ZENVITIA Desktop.lnk");
-   if(File.Exists(link))File.Delete(link);
+   if(File.Exists(Link))File.Delete(Link);
   }
  }
  }

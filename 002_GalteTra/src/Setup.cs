@@ -113,7 +113,7 @@ namespace GalteTra {
   /// Only the three program files are deleted. The Data folder with profiles and the log is never
   /// touched, and the root goes only when empty.
   /// </summary>
-  public static void Remove(string root,bool register,bool test){CheckTarget(root,test);foreach(string item in new[]{"ZENVITIA.Desktop.exe","Uninstall.exe","Liesmich.txt"}){string path=Path.Combine(root,item);if(File.Exists(path))File.Delete(path);}if(Directory.Exists(root)&&Directory.GetFileSystemEntries(root).Length==0)Directory.Delete(root);if(register){Registry.CurrentUser.DeleteSubKeyTree(UninstallKey,false);using(RegistryKey run=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true))if(run!=null)run.DeleteValue("ZENVITIA Desktop",false);string link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),"Programs","ZENVITIA Desktop.lnk");if(File.Exists(link))File.Delete(link);}}
+  public static void Remove(string root,bool register,bool test){CheckTarget(root,test);foreach(string item in Files){string path=Path.Combine(root,item);if(File.Exists(path))File.Delete(path);}if(Directory.Exists(root)&&Directory.GetFileSystemEntries(root).Length==0)Directory.Delete(root);if(register){Registry.CurrentUser.DeleteSubKeyTree(UninstallKey,false);using(RegistryKey run=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true))if(run!=null)run.DeleteValue("ZENVITIA Desktop",false);if(File.Exists(Link))File.Delete(Link);}}
  }
  static class Setup {
   /// <summary>
