@@ -66,7 +66,7 @@ namespace GalteTra {
     }
     if(MessageBox.Show("ZENVITIA Desktop deinstallieren und den ursprünglichen Hintergrund wiederherstellen?\n\nDeine Profile und Bilder bleiben erhalten.","ZENVITIA Desktop",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;
     var copy=Path.Combine(Path.GetTempPath(),"ZENVITIA-Uninstall-"+Guid.NewGuid().ToString("N")+".exe");File.Copy(Application.ExecutablePath,copy);
-    var p2=new ProcessStartInfo(copy,"--cleanup "+Process.GetCurrentProcess().Id);p2.UseShellExecute=false;p2.CreateNoWindow=true;Process.Start(p2);
+    var cleanup=new ProcessStartInfo(copy,"--cleanup "+Process.GetCurrentProcess().Id);cleanup.UseShellExecute=false;cleanup.CreateNoWindow=true;Process.Start(cleanup);
    }catch(Exception ex){
     Environment.ExitCode=1;
     Log(ex.ToString());
