@@ -1,8 +1,7 @@
 using System; using System.Collections.Generic; using System.Drawing; using System.Drawing.Drawing2D; using System.Linq; using System.Windows.Forms;
 namespace Zenvitia {
 internal class DashboardPreview:Control {
- public Image Image; public Screen Monitor; public DashboardSettings Settings; public Func<MetricsSnapshot> Snapshot; public Func<Rectangle[]> Icons; event EventHandler changedHandler;
- public event EventHandler Changed { add { changedHandler+=value; } remove { changedHandler-=value; } }
+ public Image Image; public Screen Monitor; public DashboardSettings Settings; public Func<MetricsSnapshot> Snapshot; public Func<Rectangle[]> Icons; public event EventHandler Changed;
  SystemWidget dragged,selected; PointF offset;
  public DashboardPreview(){DoubleBuffered=true;BackColor=Color.FromArgb(15,16,19);TabStop=true;AccessibleName="Desktop-Vorschau: Systemanzeigen verschieben";}
  public void ClearSelection(){dragged=selected=null;Capture=false;Invalidate();}
@@ -41,7 +40,7 @@ internal class DashboardPreview:Control {
  /// <summary>
  /// Maps the cursor back to monitor pixels. Returns early when the control has zero width.
  /// </summary>
- protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);if(dragged==null)return;var f=ScreenBox;double s=f.Width/Monitor.Bounds.Width;if(s<=0)return;WidgetGeometry.Move(dragged,Work,Settings.Scale,(e.X-offset.X-f.X)/s,(e.Y-offset.Y-f.Y)/s);Invalidate();if(changedHandler!=null)changedHandler(this,EventArgs.Empty);}
+ protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);if(dragged==null)return;var f=ScreenBox;double s=f.Width/Monitor.Bounds.Width;if(s<=0)return;WidgetGeometry.Move(dragged,Work,Settings.Scale,(e.X-offset.X-f.X)/s,(e.Y-offset.Y-f.Y)/s);Invalidate();if(Changed!=null)Changed(this,EventArgs.Empty);}
  protected override void OnMouseUp(MouseEventArgs e){base.OnMouseUp(e);dragged=null;Capture=false;}
  /// <summary>
  /// Losing capture ends a drag even without a mouse-up.
@@ -54,5 +53,5 @@ internal class DashboardPreview:Control {
  /// <summary>
  /// X and Y are fractions clamped to 0..1. Each press moves 0.5%, or 5% with Shift.
  /// </summary>
- protected override void OnKeyDown(KeyEventArgs e){base.OnKeyDown(e);if(selected==null||!selected.Enabled)return;double step=e.Shift?0.05:0.005;if(e.KeyCode==Keys.Left)selected.X=Math.Max(0,selected.X-step);else if(e.KeyCode==Keys.Right)selected.X=Math.Min(1,selected.X+step);else if(e.KeyCode==Keys.Up)selected.Y=Math.Max(0,selected.Y-step);else if(e.KeyCode==Keys.Down)selected.Y=Math.Min(1,selected.Y+step);else return;e.Handled=true;Invalidate();if(changedHandler!=null)changedHandler(this,EventArgs.Empty);}
+ protected override void OnKeyDown(KeyEventArgs e){base.OnKeyDown(e);if(selected==null||!selected.Enabled)return;double step=e.Shift?0.05:0.005;if(e.KeyCode==Keys.Left)selected.X=Math.Max(0,selected.X-step);else if(e.KeyCode==Keys.Right)selected.X=Math.Min(1,selected.X+step);else if(e.KeyCode==Keys.Up)selected.Y=Math.Max(0,selected.Y-step);else if(e.KeyCode==Keys.Down)selected.Y=Math.Min(1,selected.Y+step);else return;e.Handled=true;Invalidate();if(Changed!=null)Changed(this,EventArgs.Empty);}
 }}
